@@ -36,10 +36,10 @@ namespace satin_html_email
             }
             if (!commands.ContainsKey("path"))
                 commands.Add("path", G.getExecutablePath());
-            // The trailing backslash lets templates write "{path}file.png" and get a full file
-            // path, which fixImage then opens.
-            if (!commands["path"].ToString().EndsWith("\\"))
-                commands["path"] = commands["path"] + "\\";
+            // The trailing directory separator lets templates write "{path}file.png" and get a full
+            // file path, which fixImage then opens.
+            if (!commands["path"].ToString().EndsWith(Path.DirectorySeparatorChar))
+                commands["path"] = commands["path"] + Path.DirectorySeparatorChar.ToString();
             
             if (!commands.ContainsKey("list"))
             {

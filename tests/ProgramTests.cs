@@ -108,19 +108,25 @@ namespace satin_html_email.Tests
             using SimpleSmtpServer server = StartServer("127.0.0.1", 25);
             String image = Write("a.png", "png");
             String missing = Path.Combine(dir, "missing.png");
-            String template = Write("t.html", "<img src=\"" + image + "\"><img src=\"" + missing + "\">");
-            String log = Run("list=" + Write("list.txt", Write("job.txt", "template=" + template + "\nto=a@to.test\nfrom=a@from.test\nsmtp=127.0.0.1")));
+            Write("logo.png", "logo");
+            String template = Write("t.html", "<img src=\"" + image + "\"><img src=\"" + missing + "\"><img src=\"{path}logo.png\">");
+            String log = Run("list=" + Write("list.txt", Write("job.txt", "template=" + template + "\nto=a@to.test\nfrom=a@from.test\nsmtp=127.0.0.1")),
+                "path=" + dir);
 
             Assert.Contains("Image: " + missing + " does not exist", log);
             MimeMessage mime = Parse(server.ReceivedEmail.Single());
             Assert.Equal("multipart/related", mime.Body.ContentType.MimeType);
-            Match match = Regex.Match(mime.HtmlBody, "^<img src=\"cid:(image@\\d+)\"><img src=\"" + Regex.Escape(missing) + "\">$");
+            Match match = Regex.Match(mime.HtmlBody, "^<img src=\"cid:(image@\\d+)\"><img src=\"" + Regex.Escape(missing)
+                + "\"><img src=\"cid:(image@\\d+)\">$");
             Assert.True(match.Success, mime.HtmlBody);
-            MimePart part = ((Multipart)mime.Body).OfType<MimePart>().Single(p => p.ContentId == match.Groups[1].Value);
-            Assert.Equal("image/png", part.ContentType.MimeType);
-            using MemoryStream content = new MemoryStream();
-            part.Content.DecodeTo(content);
-            Assert.Equal("png", Encoding.ASCII.GetString(content.ToArray()));
+            foreach ((Int32 group, String text) in new[] { (1, "png"), (2, "logo") })
+            {
+                MimePart part = ((Multipart)mime.Body).OfType<MimePart>().Single(p => p.ContentId == match.Groups[group].Value);
+                Assert.Equal("image/png", part.ContentType.MimeType);
+                using MemoryStream content = new MemoryStream();
+                part.Content.DecodeTo(content);
+                Assert.Equal(text, Encoding.ASCII.GetString(content.ToArray()));
+            }
         }
 
         [Fact]
