@@ -22,13 +22,13 @@ namespace satin_html_email
             g = new G("satin-html-email", "email-html.txt", G.getExecutablePath());
 
             // Keys given as "name=value" are lower-cased, but a bare argument keeps its case and
-            // gets the string "null". Only the text between the first and second '=' is kept. A
-            // repeated name makes Add throw, which ends the run because Main catches nothing.
+            // gets the string "null". The value is all after the first '='. A repeated name makes
+            // Add throw, which ends the run because Main catches nothing.
             commands = new System.Collections.Hashtable();
             foreach (String s in args)
             {
                 String[] s2;
-                s2 = s.Split('=');
+                s2 = s.Split('=', 2);
                 if (s2.Length > 1)
                     commands.Add(s2[0].Trim().ToLower(), s2[1].Trim());
                 else
@@ -65,6 +65,7 @@ namespace satin_html_email
         private static void processFile(String file)
         {
             StreamReader sr = null;
+            SmtpClient smtp = null;
             try
             {
                 g.WriteLog("Processing " + file);
@@ -114,7 +115,7 @@ namespace satin_html_email
                     else if (s.StartsWith("{"))
                         html = html.Replace(s, dic[s]);
                 }
-                MailMessage msg = new MailMessage();
+                using MailMessage msg = new MailMessage();
                 msg.IsBodyHtml = true;
                 // The literal "null" counts as absent. To and CC accept a comma-separated list of
                 // addresses.
@@ -156,7 +157,7 @@ namespace satin_html_email
 
                 if (dic.ContainsKey("subject"))
                     msg.Subject = dic["subject"];
-                SmtpClient smtp = new SmtpClient(dic["smtp"], p);
+                smtp = new SmtpClient(dic["smtp"], p);
                 AlternateView av2 = null;
                 // fixImage returns the rewritten HTML, but only av2 carries it. msg.Body is never
                 // set, so this view is the whole body.
@@ -297,6 +298,12 @@ namespace satin_html_email
             {
                 g.WriteLog("Error " + e.Message);
             }
+            finally
+            {
+                // Disposing sends QUIT and closes the connection the last client used.
+                if (smtp != null)
+                    smtp.Dispose();
+            }
         }
 
 
@@ -321,17 +328,22 @@ namespace satin_html_email
                 while (html[i] != '"')
                 {
                     i++;
-                    if (i > html.Length)
+                    if (i >= html.Length)
                     {
                         break;
                     }
                 }
                 i++;
+                // No double quote is left, so no later value can be found.
+                if (i >= html.Length)
+                {
+                    break;
+                }
                 Int32 j = i;
                 while (html[j] != '"')
                 {
                     j++;
-                    if (j > html.Length)
+                    if (j >= html.Length)
                     {
                         break;
                     }
@@ -353,7 +365,7 @@ namespace satin_html_email
                     // Extensions match in any case. Other extensions keep the default content
                     // type.
                     if (f.Extension.ToLower() == ".jpg")
-                        l.ContentType = new System.Net.Mime.ContentType("image/jpg");
+                        l.ContentType = new System.Net.Mime.ContentType("image/jpeg");
                     else if (f.Extension.ToLower() == ".png")
                         l.ContentType = new System.Net.Mime.ContentType("image/png");
                     else if (f.Extension.ToLower() == ".gif")

@@ -53,23 +53,21 @@ namespace satin_html_email.Tests
         [Fact]
         public void BatchSendsEachJobAndGoesOnPastABlankLine()
         {
-            // netDumbster serves one connection at a time and Program never disposes its
-            // SmtpClient, so the second job gets a server of its own.
-            using SimpleSmtpServer server = StartServer("127.0.0.1", 25), server2 = StartServer("127.0.0.2", 25);
+            using SimpleSmtpServer server = StartServer("127.0.0.1", 25);
             Assert.Contains("No List file specified", Run());
             Assert.Equal(0, server.ReceivedEmailCount);
 
             String template = Write("t.html", "<p>Dear {Name}, see {property-web} or write {property-email}</p>");
-            String[] jobs = new[] { "ann", "bob" }.Select((n, i) => Write(n + ".txt",
+            String[] jobs = new[] { "ann", "bob" }.Select(n => Write(n + ".txt",
                 "subject=Draft\ntemplate=" + template + "\nto=" + n + "@to.test\ncc=" + n + "1@cc.test, " + n + "2@cc.test\nbcc=" + n
                 + "@bcc.test\nreplyto=" + n + "@reply.test\nfrom=" + n + "@from.test\nsubject=For " + n
-                + "\nsmtp=127.0.0." + (i + 1) + "\n{Name}=" + n + "\n{property-web}=http://" + n + ".test/?a=b\n{property-email}=" + n + "@web.test\n")).ToArray();
-            String log = Run("list=" + Write("list.txt", jobs[0] + "\n\n" + jobs[1] + "\n"));
+                + "\nsmtp=127.0.0.1\n{Name}=" + n + "\n{property-web}=http://" + n + ".test/?a=b\n{property-email}=" + n + "@web.test\n")).ToArray();
+            String log = Run("list=" + Write("list=1.txt", jobs[0] + "\n\n" + jobs[1] + "\n"));
 
             Assert.Contains("Error ", log);
-            foreach ((String n, SimpleSmtpServer s) in new[] { ("ann", server), ("bob", server2) })
+            foreach (String n in new[] { "ann", "bob" })
             {
-                SmtpMessage mail = s.ReceivedEmail.Single(m => m.Subject == "For " + n);
+                SmtpMessage mail = server.ReceivedEmail.Single(m => m.Subject == "For " + n);
                 MimeMessage mime = Parse(mail);
                 Assert.Equal(n + "@to.test", mime.To.Mailboxes.Single().Address);
                 Assert.Equal(new[] { n + "1@cc.test", n + "2@cc.test" }, mime.Cc.Mailboxes.Select(a => a.Address));
