@@ -158,11 +158,11 @@ namespace satin_html_email
                 if (dic.ContainsKey("subject"))
                     msg.Subject = dic["subject"];
                 smtp = new SmtpClient(dic["smtp"], p);
-                AlternateView av2 = null;
-                // fixImage returns the rewritten HTML, but only av2 carries it. msg.Body is never
+                AlternateView av;
+                // fixImage returns the rewritten HTML, but only av carries it. msg.Body is never
                 // set, so this view is the whole body.
-                html = fixImage(html, out av2);
-                msg.AlternateViews.Add(av2);
+                html = fixImage(html, out av);
+                msg.AlternateViews.Add(av);
                 if (dic.ContainsKey("username"))
                 {
                     // The password comes only from the "password=" command-line argument. If it is
