@@ -27,12 +27,12 @@ namespace satin_html_email
             commands = new System.Collections.Hashtable();
             foreach (String s in args)
             {
-                String[] s2;
-                s2 = s.Split('=', 2);
-                if (s2.Length > 1)
-                    commands.Add(s2[0].Trim().ToLower(), s2[1].Trim());
+                String[] parts;
+                parts = s.Split('=', 2);
+                if (parts.Length > 1)
+                    commands.Add(parts[0].Trim().ToLower(), parts[1].Trim());
                 else
-                    commands.Add(s2[0].Trim(), "null");
+                    commands.Add(parts[0].Trim(), "null");
             }
             if (!commands.ContainsKey("path"))
                 commands.Add("path", G.getExecutablePath());
