@@ -76,7 +76,7 @@ namespace satin_html_email
                     g.WriteLog("Template filename not given in input file");
                     return;
                 }
-                if (!File.Exists(dic["template"].ToString()))
+                if (!File.Exists(dic["template"]))
                 {
                     g.WriteLog("Template file does not exist");
                     return;
