@@ -23,9 +23,9 @@ namespace satin_html_email.Tests
             Directory.Delete(dir, true);
         }
 
-        static SimpleSmtpServer StartServer(String address, Int32 port)
+        static SimpleSmtpServer StartServer(Int32 port)
         {
-            return Configuration.Configure().WithAddress(IPAddress.Parse(address)).WithPort(port).Build();
+            return Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(port).Build();
         }
 
         String Write(String name, String text)
@@ -53,7 +53,7 @@ namespace satin_html_email.Tests
         [Fact]
         public void BatchSendsEachJobAndGoesOnPastABlankLine()
         {
-            using SimpleSmtpServer server = StartServer("127.0.0.1", 25);
+            using SimpleSmtpServer server = StartServer(25);
             Assert.Contains("No List file specified", Run());
             Assert.Equal(0, server.ReceivedEmailCount);
 
@@ -83,7 +83,7 @@ namespace satin_html_email.Tests
         [Fact]
         public void JobsMissingASettingAreLoggedAndNotSent()
         {
-            using SimpleSmtpServer server = StartServer("127.0.0.1", 25);
+            using SimpleSmtpServer server = StartServer(25);
             String template = Write("t.html", "<p>Hi</p>");
             String[] jobs = new[]
             {
@@ -103,7 +103,7 @@ namespace satin_html_email.Tests
         [Fact]
         public void ImagesNamedBySrcAreEmbedded()
         {
-            using SimpleSmtpServer server = StartServer("127.0.0.1", 25);
+            using SimpleSmtpServer server = StartServer(25);
             String image = Write("a.png", "png");
             String missing = Path.Combine(dir, "missing.png");
             Write("logo.png", "logo");
@@ -130,7 +130,7 @@ namespace satin_html_email.Tests
         [Fact]
         public void FailedSslSendIsRetriedWithoutCredentials()
         {
-            using SimpleSmtpServer server = StartServer("127.0.0.1", 587);
+            using SimpleSmtpServer server = StartServer(587);
             String template = Write("t.html", "<p>Hi</p>");
             String job = Write("job.txt", "template=" + template + "\nto=a@to.test\nfrom=a@from.test\nsmtp=127.0.0.1\nport=587\nusername=user");
             String log = Run("list=" + Write("list.txt", job), "password=secret");
